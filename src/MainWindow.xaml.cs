@@ -354,8 +354,8 @@ public partial class MainWindow : Window
                 return;
             }
 
-            // With no WorkingDirectory, the executable's own folder is used.
-            var workingDir = vm.Config.WorkingDirectory ?? Path.GetDirectoryName(vm.Config.ExecutablePath) ?? Environment.CurrentDirectory;
+            // With a missing or empty WorkingDirectory, the executable's own folder is used.
+            var workingDir = string.IsNullOrEmpty(vm.Config.WorkingDirectory) ? Path.GetDirectoryName(vm.Config.ExecutablePath) ?? Environment.CurrentDirectory : vm.Config.WorkingDirectory;
             var psi = new ProcessStartInfo
             {
                 FileName = vm.Config.ExecutablePath,
@@ -499,9 +499,9 @@ public partial class MainWindow : Window
                     // Uptime
                     if (proc.StartTime != null)
                     {
-                        // The hh format drops whole days, so 25 hours of uptime shows as 01:00:00.
+                        // Total hours, so 25 hours of uptime shows as 25:00:00.
                         var uptime = DateTime.Now - proc.StartTime.Value;
-                        proc.StatusText = $"Running · PID {proc.Pid} · {uptime:hh\\:mm\\:ss}";
+                        proc.StatusText = $"Running · PID {proc.Pid} · {(int)uptime.TotalHours:00}:{uptime:mm\\:ss}";
                     }
                 }
                 catch
@@ -515,8 +515,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// After a manual stop this only resets the row. Otherwise crash times are kept for 60 s, and
-    /// when their count reaches MaxRestartsPerMinute no restart is scheduled. With the default 5,
-    /// the fifth crash within a minute trips it; a limit of 1 or less trips on the first crash.
+    /// when their count exceeds MaxRestartsPerMinute no restart is scheduled. With the default 5,
+    /// the sixth crash within a minute trips it; a limit of 1 allows one restart.
     /// </summary>
     private async void HandleCrash(ProcessViewModel vm)
     {
@@ -542,7 +542,7 @@ public partial class MainWindow : Window
         vm.RecentCrashes.Add(now);
         vm.RecentCrashes.RemoveAll(t => (now - t).TotalSeconds > 60);
 
-        if (vm.RecentCrashes.Count >= _config.MaxRestartsPerMinute)
+        if (vm.RecentCrashes.Count > _config.MaxRestartsPerMinute)
         {
             vm.CircuitOpen = true;
             vm.StatusText = "Circuit Breaker OPEN  ";
