@@ -143,13 +143,13 @@ public partial class ConfigWindow : Window
             return;
         }
 
-        // An unparsable port is saved as 0 without a warning. _config is left untouched; the
+        // An unparsable port keeps the current one. _config is left untouched; the
         // callback receives this new object.
         var updated = new SupervisorConfig
         {
             MonitorIntervalMs     = interval,
             MaxRestartsPerMinute  = maxRestarts,
-            ApiPort               = int.TryParse(TxtApiPort.Text, out var port) ? port : 0,
+            ApiPort               = int.TryParse(TxtApiPort.Text, out var port) ? port : _config.ApiPort,
             Processes = _processConfigs.ToList(),
         };
 

@@ -469,7 +469,7 @@ public partial class MainWindow : Window
             {
                 try
                 {
-                    var p = Process.GetProcessById(proc.Pid.Value);
+                    using var p = Process.GetProcessById(proc.Pid.Value);
                     
                     // RAM
                     double ramMb = Math.Round(p.WorkingSet64 / 1048576.0, 1);
@@ -522,6 +522,7 @@ public partial class MainWindow : Window
     {
         vm.IsRunning = false;
         vm.Pid = null;
+        vm.ProcessRef?.Dispose();
         vm.ProcessRef = null;
         vm.LastCrashTime = DateTime.Now;
         vm.CpuText = "—";
