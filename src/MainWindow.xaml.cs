@@ -54,10 +54,10 @@ public partial class MainWindow : Window
         var configFile = Path.GetFileName(configPath) ?? "appsettings.json";
 
         // The file is required, so a missing file makes Build throw here in the constructor.
-        var builder = new ConfigurationBuilder()
+        var configuration = new ConfigurationBuilder()
             .SetBasePath(configDir)
-            .AddJsonFile(configFile, optional: false, reloadOnChange: true);
-        var configuration = builder.Build();
+            .AddJsonFile(configFile, optional: false, reloadOnChange: true)
+            .Build();
 
         // A missing section gives all defaults, so the panel starts with no processes instead of
         // failing.
@@ -629,8 +629,7 @@ public partial class MainWindow : Window
 
     private void Log(string message)
     {
-        string ts = $"[{DateTime.Now:HH:mm:ss}] {message}";
-        _logLines.Add(ts);
+        _logLines.Add($"[{DateTime.Now:HH:mm:ss}] {message}");
         if (_logLines.Count > MaxLogLines)
         {
             _logLines.RemoveAt(0);
